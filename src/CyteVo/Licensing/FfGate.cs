@@ -49,7 +49,8 @@ namespace CyteVo.Licensing
         void Check()
         {
             bool licensed = Licensed();
-            double daysLeft = licensed ? 0 : TrialDays - (DateTime.UtcNow - TrialStart()).TotalDays;
+            double daysLeft = 0;
+            if (!licensed) { DateTime start = TrialStart(); daysLeft = TrialDays - (DateTime.UtcNow - start).TotalDays; }
             bool allowed = licensed || daysLeft > 0;
             string state = licensed ? "licensed" : allowed ? "on trial" : "trial ended";
             bool flipped, stateChanged;
