@@ -42,8 +42,10 @@ public sealed class Controller : IDisposable
     /// <summary>Stops listening and drops every connection, as a controller that goes away does.</summary>
     public void Dispose()
     {
+        // Aborting the response as well is what closes an accepted connection's socket.
+        lock (_lock)
+            foreach (Connection c in _connections) { c.Socket.Abort(); c.Context.Response.Abort(); }
         _listener?.Close();
-        lock (_lock) foreach (Connection c in _connections) c.Socket.Abort();
     }
 
     private async Task Accept()
@@ -60,7 +62,7 @@ public sealed class Controller : IDisposable
 
     private async Task Serve(HttpListenerContext context)
     {
-        Connection c = new Connection((await context.AcceptWebSocketAsync(null)).WebSocket);
+        Connection c = new Connection(context, (await context.AcceptWebSocketAsync(null)).WebSocket);
         lock (_lock) _connections.Add(c);
         _log("connection from " + context.Request.RemoteEndPoint);
         try
@@ -201,7 +203,8 @@ public sealed class Controller : IDisposable
 
     private sealed class Connection
     {
-        public Connection(WebSocket socket) { Socket = socket; }
+        public Connection(HttpListenerContext context, WebSocket socket) { Context = context; Socket = socket; }
+        public HttpListenerContext Context { get; }
         public WebSocket Socket { get; }
         // The objects and keys this connection asked to hear about.
         public Dictionary<string, HashSet<string>> Subscribed { get; } = new Dictionary<string, HashSet<string>>();
