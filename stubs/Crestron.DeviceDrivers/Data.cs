@@ -3,14 +3,13 @@
 // neither draws nor checks them.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 
 namespace Crestron.DeviceDrivers.EntityModel.Data
 {
     public enum DriverEntityValueType { None, Bool, Long, String, Map }
 
-    /// <summary>One value: a bool, string, long, double or a map of values.</summary>
+    /// <summary>One value: a bool, string, long or a map of values.</summary>
     public struct DriverEntityValue
     {
         private readonly object _value;
@@ -38,7 +37,6 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
         public override string ToString()
         {
             if (_value is bool) return (bool)_value ? "true" : "false";
-            if (_value is double) return ((double)_value).ToString(CultureInfo.InvariantCulture);
             IDictionary<string, DriverEntityValue> map = _value as IDictionary<string, DriverEntityValue>;
             if (map != null) return "{" + string.Join(", ", map.Select(kv => kv.Key + ": " + kv.Value).ToArray()) + "}";
             return _value == null ? "" : _value.ToString();
