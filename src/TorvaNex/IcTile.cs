@@ -481,10 +481,10 @@ namespace TorvaNex
                 // Commands are registered before the page is built, so every command id the
                 // classic page names exists when the page is published.
                 RegisterCommands(objs);
-                // Slots are filled before _statusBase is rebuilt, so ConnLabel reads the previous
-                // sweep's status. On the first sweep it still says Connecting... .
-                FillSlotsLocked(objs);
+                // _statusBase is rebuilt before the slots are filled, so ConnLabel reads this
+                // sweep's status.
                 _statusBase = BuildStatus(objs);
+                FillSlotsLocked(objs);
                 RebuildLocked();
             }
         }

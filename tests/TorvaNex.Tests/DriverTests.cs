@@ -31,6 +31,7 @@ public class DriverJobTests
     public void Connect_reads_six_types_and_publishes_the_tile_and_lights()
     {
         using Rig r = new Rig().Connect();
+        Assert.Equal("Connected", r.Value("ic_pool", "ConnLabel"));
         Assert.Equal(6, r.Requests("GetParamList"));
         string devices = r.Value("$root", "platform:managedDevices");
         Assert.Contains("ic_pool: {Category: Pool, Name: Pool, Manufacturer: Pentair, Model: IntelliCenter", devices);
