@@ -1,6 +1,7 @@
 // Stand-in for Crestron Home (not the real host): creates the driver through its EntryPoint as
 // the host does, then reads commands from standard input, one a line:
-//   set KEY VALUE | save | cancel          the root's settings
+//   set KEY VALUE                          records a root setting; nothing is sent yet
+//   save | cancel | setvalue               sends the recorded settings as Save, Cancel or SetValue
 //   devices                                platform:managedDevices
 //   show ID [PROPERTY]                     an entity's properties, or one of them in full
 //   run ID COMMAND [VALUE | NAME=VALUE ...]  a command; a lone VALUE is its "value" argument
@@ -18,7 +19,7 @@ DispatchingDeviceController driver = (DispatchingDeviceController)new TorvaNex.E
 driver.PropertyChanged += (id, property, value) => Console.WriteLine(id + " " + property + " = " + Short(value.ToString()));
 Dictionary<string, DriverEntityValue?> rootValues = new Dictionary<string, DriverEntityValue?>();
 Dictionary<string, DriverEntityValue?> tileValues = new Dictionary<string, DriverEntityValue?>();
-Console.WriteLine("Driver loaded. Commands: set, save, cancel, devices, show, run, tile, apply, revert, quit");
+Console.WriteLine("Driver loaded. Commands: set, save, cancel, setvalue, devices, show, run, tile, apply, revert, quit");
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -30,10 +31,10 @@ while ((line = Console.ReadLine()) != null)
     {
         case "set" when w.Length > 1:
             rootValues[w[1]] = Typed(driver.Root.ConfigurationController, w[1], rest);
-            Apply(driver.Root.ConfigurationController, Action.SetValue, new Dictionary<string, DriverEntityValue?> { [w[1]] = rootValues[w[1]] });
             break;
         case "save": Apply(driver.Root.ConfigurationController, Action.Save, rootValues); rootValues.Clear(); break;
         case "cancel": Apply(driver.Root.ConfigurationController, Action.Cancel, rootValues); rootValues.Clear(); break;
+        case "setvalue": Apply(driver.Root.ConfigurationController, Action.SetValue, rootValues); rootValues.Clear(); break;
         case "devices":
             driver.Root.Entity.TryGetPropertyValue("platform:managedDevices", out DriverEntityValue devices);
             if (devices.TryGetValue(out IDictionary<string, DriverEntityValue> map))
