@@ -78,13 +78,12 @@ namespace TorvaNex
                     o = new IcObject(); o.Name = name; _objects[name] = o;
                     changed = true;
                 }
-                // This is set before the params are merged, so an OBJTYP inside the params
-                // replaces it.
+                // An OBJTYP inside the params is skipped while a type is forced, so it stays pinned.
                 if (forcedType != null && (!o.P.ContainsKey("OBJTYP") || o.P["OBJTYP"] != forcedType))
                 { o.P["OBJTYP"] = forcedType; changed = true; }
                 foreach (KeyValuePair<string, object> kv in MiniJson.AsObject(ps))
                 {
-                    if (kv.Key == "OBJLIST") continue;
+                    if (kv.Key == "OBJLIST" || (forcedType != null && kv.Key == "OBJTYP")) continue;
                     string vs = ValueText(kv.Value);
                     // Arrays, objects, JSON null and a value equal to its own key leave the stored
                     // value untouched.

@@ -345,9 +345,16 @@ namespace TorvaNex
                     if (_firstTimer != null) _firstTimer.Dispose();
                     gen = _generation;
                     // Fallback in case some query types never answer. After 7 s the tile is built
-                    // from whatever has arrived. If every type answers first, EnsureTile disposes
+                    // from whatever has arrived and pushes are asked for, unless no tile could be
+                    // built for this connection. If every type answers first, EnsureTile disposes
                     // this timer.
-                    _firstTimer = new Timer(delegate { EnsureTile(gen); }, null, 7000, -1);
+                    _firstTimer = new Timer(delegate
+                    {
+                        EnsureTile(gen);
+                        bool built;
+                        lock (_stateLock) { built = _generation == gen && _tile != null; }
+                        if (built) Subscribe();
+                    }, null, 7000, -1);
                 }
             }
             foreach (var d in Queries)

@@ -1,3 +1,7 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.WebSockets;
+using System.Text;
 using CyteVo.Licensing;
 using Xunit;
 using static Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction;
@@ -210,6 +214,36 @@ public class DriverRuleTests
         r.Run("ic_pool", "c_C0007");
         Rig.Until(() => r.Value("ic_pool", "ResultLabel") == "controller said 400");
         File.Delete(renamed);
+    }
+
+    [Fact]
+    public void A_type_that_never_answers_still_gives_the_tile_and_the_push_subscription()
+    {
+        // A controller that answers the BODY read alone, and keeps the commands it gets.
+        int port = Rig.FreePort();
+        ConcurrentQueue<string> got = new ConcurrentQueue<string>();
+        using HttpListener listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        listener.Start();
+        Task.Run(async () =>
+        {
+            WebSocket ws = (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+            byte[] buffer = new byte[65536];
+            while (true)
+            {
+                WebSocketReceiveResult read = await ws.ReceiveAsync(buffer, default);
+                object msg = MiniJson.Parse(Encoding.UTF8.GetString(buffer, 0, read.Count));
+                got.Enqueue(MiniJson.GetString(msg, "command"));
+                if (MiniJson.GetString(msg, "condition") == "OBJTYP=BODY")
+                    await ws.SendAsync(Encoding.UTF8.GetBytes("{\"messageID\":\"" + MiniJson.GetString(msg, "messageID") +
+                        "\",\"response\":\"200\",\"objectList\":[{\"objnam\":\"B1101\",\"params\":{\"SUBTYP\":\"POOL\",\"SNAME\":\"Pool\"}}]}"),
+                        WebSocketMessageType.Text, true, default);
+            }
+        });
+        using Rig r = new Rig();
+        r.Settings(SetValue, ("_Host_", "127.0.0.1"), ("_Port_", (long)port));
+        Rig.Until(() => got.Contains("RequestParamList"), 12000);
+        Assert.NotNull(r.Driver.Find("ic_pool"));
     }
 
     [Fact]
