@@ -37,6 +37,8 @@ public class ProtocolTests
         Assert.Equal("78", m.GetParam("B1101", "TEMP"));
         Assert.Equal("ON", m.GetParam("C0001", "STATUS"));
         Assert.False(m.Ingest(MiniJson.Parse(second)));
+        Assert.False(m.Ingest(MiniJson.Parse("[{\"objnam\":\"B1101\",\"params\":{\"OBJTYP\":\"CIRCUIT\"}}]"), "BODY"));
+        Assert.Equal("BODY", m.GetParam("B1101", "OBJTYP"));
     }
 }
 
@@ -110,6 +112,10 @@ public class LicensingTests
         Assert.EndsWith(" UTC | test | same line", lines[0]);
         Assert.EndsWith(" | test | other line", lines[1]);
         Assert.Contains("| test | CONNECTION PROBLEM: probe: refused | internet: ", lines[2]);
+        // Both copies hold more than the tail: the larger one, not the first folder's, is read.
+        File.WriteAllLines(files[0], new[] { "old 1", "old 2", "old 3" });
+        File.WriteAllLines(files[1], new[] { "new 1", "new 2", "new 3", "new 4" });
+        Assert.Equal(new[] { "new 2", "new 3", "new 4" }, FfLog.ReadAll(3)[product]);
         foreach (string f in files) File.Delete(f);
     }
 }

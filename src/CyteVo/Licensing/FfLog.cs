@@ -133,6 +133,7 @@ namespace CyteVo.Licensing
         public static Dictionary<int, List<string>> ReadAll(int tail)
         {
             Dictionary<int, List<string>> outx = new Dictionary<int, List<string>>();
+            Dictionary<int, int> sizes = new Dictionary<int, int>();
             foreach (string dir in Dirs)
             {
                 try
@@ -148,9 +149,10 @@ namespace CyteVo.Licensing
                         List<string> keep = new List<string>();
                         // A tail of zero or less gives an empty list for that file.
                         for (int i = Math.Max(0, all.Length - tail); i < all.Length; i++) keep.Add(all[i]);
-                        List<string> cur;
-                        // The larger copy wins. On a tie the first folder in Dirs is kept.
-                        if (!outx.TryGetValue(product, out cur) || keep.Count > cur.Count) outx[product] = keep;
+                        int had;
+                        // The larger copy wins, by its whole length and not its tail. On a tie the
+                        // first folder in Dirs is kept.
+                        if (!sizes.TryGetValue(product, out had) || all.Length > had) { outx[product] = keep; sizes[product] = all.Length; }
                     }
                 }
                 catch (Exception) { }
