@@ -70,7 +70,7 @@ namespace TorvaNex
         }
 
         // Driver licence gate and licence page.
-        private CyteVo.Licensing.FfGate _gate;
+        private FfGate _gate;
 
         internal DataDrivenConfigurationController ConfigurationController { get; private set; }
 
@@ -88,9 +88,9 @@ namespace TorvaNex
                 null,
                 null);
             // Failures in the update check are ignored so they cannot stop construction.
-            try { CyteVo.Licensing.FfUpdate.Check(ProductCode, DriverName, typeof(IcPlatform).Assembly.GetName().Version.ToString()); } catch { }
+            try { FfUpdate.Check(ProductCode, DriverName, typeof(IcPlatform).Assembly.GetName().Version.ToString()); } catch { }
             FfLog.Write(ProductCode, DriverName, "Started, version " + typeof(IcPlatform).Assembly.GetName().Version);
-            _gate = new CyteVo.Licensing.FfGate(ProductCode, OnLicenceChanged, DriverName);
+            _gate = new FfGate(ProductCode, OnLicenceChanged, DriverName);
             _gate.Start();
         }
 
@@ -110,13 +110,13 @@ namespace TorvaNex
             if (tile != null) { try { tile.SetLicenceNote(Allowed() ? "" : LockedNote); } catch { } }
         }
 
-        private Crestron.DeviceDrivers.SDK.EntityModel.ConfigurationItemErrors ApplyConfigurationItems(
-            Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction action,
+        private ConfigurationItemErrors ApplyConfigurationItems(
+            DataDrivenConfigurationController.ApplyConfigurationAction action,
             string stepId,
             IDictionary<string, DriverEntityValue?> values)
         {
-            if (action == Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction.SetValue ||
-                action == Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction.Save)
+            if (action == DataDrivenConfigurationController.ApplyConfigurationAction.SetValue ||
+                action == DataDrivenConfigurationController.ApplyConfigurationAction.Save)
             {
                 bool connChanged = false, timingChanged = false, categoryChanged = false, lightModeChanged = false;
                 string host;
@@ -190,13 +190,13 @@ namespace TorvaNex
                 }
                 // Reachability is tested only on Save, when the address changed and this batch
                 // carries a port. A failure is reported against the port field.
-                if (action == Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction.Save &&
+                if (action == DataDrivenConfigurationController.ApplyConfigurationAction.Save &&
                     connChanged && values.ContainsKey("_Port_"))
                 {
                     var why = CheckReachable(host, port);
                     if (why != null)
                     {
-                        return new Crestron.DeviceDrivers.SDK.EntityModel.ConfigurationItemErrors(
+                        return new ConfigurationItemErrors(
                             new Dictionary<string, string>() { { "_Port_", why } }, why);
                     }
                 }
@@ -215,7 +215,7 @@ namespace TorvaNex
                 }
                 return null;
             }
-            if (action == Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction.Cancel)
+            if (action == DataDrivenConfigurationController.ApplyConfigurationAction.Cancel)
             {
                 // Cancelling an address edit drops the connection and the tile.
                 if (values.ContainsKey("_Host_") || values.ContainsKey("_Port_"))
@@ -407,7 +407,7 @@ namespace TorvaNex
             changed |= _model.Ingest(MiniJson.Get(msg, "objectList"), type);
             changed |= _model.Ingest(MiniJson.Get(msg, "answer"), type);
 
-            System.Action<string> setReport = null;
+            Action<string> setReport = null;
             bool initialDone = false;
             if (id != null)
             {
@@ -502,7 +502,7 @@ namespace TorvaNex
 
         // Sends a change and waits for the controller to confirm it. Report
         // receives the outcome.
-        private void SendChange(string objnam, string paramsJson, System.Action<string> report)
+        private void SendChange(string objnam, string paramsJson, Action<string> report)
         {
             // While locked, nothing is sent and no callback is registered. The report receives the
             // note text instead of "ok".

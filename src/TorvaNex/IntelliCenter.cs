@@ -16,7 +16,7 @@ namespace TorvaNex
             IcPlatform p = new IcPlatform(args, res);
             // The same IcPlatform instance serves as both the entity's platform and its
             // configuration controller.
-            return new Crestron.DeviceDrivers.SDK.EntityModel.DispatchingDeviceController(
+            return new DispatchingDeviceController(
                 new ConfigurableDriverEntity(p.ControllerId, p, p.ConfigurationController), args, null);
         }
     }

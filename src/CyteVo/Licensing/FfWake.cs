@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
@@ -42,9 +43,9 @@ namespace CyteVo.Licensing
             }
         }
 
-        public static System.Collections.Generic.List<PresentDriver> ReadPresent(TimeSpan maxAge)
+        public static List<PresentDriver> ReadPresent(TimeSpan maxAge)
         {
-            System.Collections.Generic.Dictionary<int, PresentDriver> best = new System.Collections.Generic.Dictionary<int, PresentDriver>();
+            Dictionary<int, PresentDriver> best = new Dictionary<int, PresentDriver>();
             foreach (string dir in Dirs)
             {
                 try
@@ -78,7 +79,7 @@ namespace CyteVo.Licensing
                 }
                 catch (Exception) { }
             }
-            return new System.Collections.Generic.List<PresentDriver>(best.Values);
+            return new List<PresentDriver>(best.Values);
         }
 
 
