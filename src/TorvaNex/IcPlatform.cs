@@ -80,10 +80,9 @@ namespace TorvaNex
         public IcPlatform(DriverControllerCreationArgs args, DriverImplementationResources resources)
             : base("$root")
         {
-            var cfg = DataDrivenConfigurationControllerArgs.FromResources(args, resources, ControllerId);
-            _baseConfigArgs = cfg;
+            _baseConfigArgs = DataDrivenConfigurationControllerArgs.FromResources(args, resources, ControllerId);
             ConfigurationController = new DelegateDataDrivenConfigurationController(
-                cfg,
+                _baseConfigArgs,
                 ApplyConfigurationItems,
                 null,
                 null);

@@ -71,7 +71,7 @@ namespace TorvaNex
             DriverEntityValueRange range = null;
             // A range is declared only when max is greater than min, so the default 0, 0 gives no
             // range.
-            if (max > min) range = new DriverEntityValueRange((double)min, (double)max, (double)step);
+            if (max > min) range = new DriverEntityValueRange(min, max, step);
             Action<string> set = null;
             if (onSet != null)
                 set = delegate (string t) { int v; if (int.TryParse((t ?? "").Split('.')[0], out v)) onSet(v); };

@@ -92,8 +92,7 @@ namespace CyteVo.Licensing
 
         public static string[] Request(string driver)
         {
-            string clean = Clean(driver);
-            string data = "FF-WAKE|" + clean + "|" + DateTime.UtcNow.Ticks;
+            string data = "FF-WAKE|" + Clean(driver) + "|" + DateTime.UtcNow.Ticks;
             // There is one status per folder, in the same order as Dirs.
             string[] result = new string[Dirs.Length];
             for (int i = 0; i < Dirs.Length; i++)
