@@ -353,7 +353,7 @@ namespace TorvaNex
                         bool built;
                         lock (_stateLock) { built = _generation == gen && _tile != null; }
                         if (built) Subscribe();
-                    }, null, 7000, -1);
+                    }, null, 7000, Timeout.Infinite);
                 }
             }
             foreach (var d in Queries)
@@ -456,7 +456,7 @@ namespace TorvaNex
                 if (_settleTimer != null) _settleTimer.Dispose();
                 // The timer restarts on every answer. Several commands answered within 1.2 s lead
                 // to a single refresh, 1.2 s after the last one.
-                _settleTimer = new Timer(delegate { QueryAll(false); }, null, 1200, -1);
+                _settleTimer = new Timer(delegate { QueryAll(false); }, null, 1200, Timeout.Infinite);
             }
         }
 

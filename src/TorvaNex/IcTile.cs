@@ -983,7 +983,7 @@ namespace TorvaNex
 
             //The water bodies, each with its own heater and setpoint. A body's
             //heater toggle opens a page that offers the heaters serving that body.
-            for (int i = 1; i <= 2; i++)
+            for (int i = 1; i <= Bodies; i++)
             {
                 sb.Append("<subheader id=\"BodyHdr" + i + "\" label=\"{BodyName" + i + "}\" visible=\"{BodyVisible" + i + "}\"/>");
                 sb.Append("<controlgroup visible=\"{BodyVisible" + i + "}\">");
