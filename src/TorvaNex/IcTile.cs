@@ -440,14 +440,14 @@ namespace TorvaNex
             // Example in Fahrenheit: 104 + 1 clamps to 104, which equals the current value, so
             // nothing is sent and "at limit" shows. A reported 110 with -1 clamps to 104 and is
             // sent, bringing the setpoint back into range.
-            int have = Math.Max(min, Math.Min(max, cur + delta));
-            if (have == cur)
+            int target = Math.Max(min, Math.Min(max, cur + delta));
+            if (target == cur)
             {
                 SetResult("at limit");
                 return;
             }
 
-            Send(body, "{\"LOTMP\":\"" + have.ToString() + "\"}");
+            Send(body, "{\"LOTMP\":\"" + target.ToString() + "\"}");
         }
 
         //Selects one heater for a body, or none with 00000.
@@ -761,29 +761,29 @@ namespace TorvaNex
             int max = _unit == "C" ? 40 : 104;
             // The panel may send anything from 4 to 104. Example: 4 on a Fahrenheit page is sent
             // as 40, and 60 on a Celsius page is sent as 40.
-            int have = Math.Max(min, Math.Min(max, value));
-            Send(body, "{\"LOTMP\":\"" + have.ToString() + "\"}");
+            int target = Math.Max(min, Math.Min(max, value));
+            Send(body, "{\"LOTMP\":\"" + target.ToString() + "\"}");
             // Writes back the clamped value so the control shows what was actually sent.
-            lock (_lock) SetInt("Setpoint" + (i + 1), have);
+            lock (_lock) SetInt("Setpoint" + (i + 1), target);
         }
 
         private void OnColor(int i, int k)
         {
-            string body = _colorObj[i];
+            string light = _colorObj[i];
             List<string> names = IcLights.Names();
             // An empty slot, an index outside the current name list, or a name CodeFor does not
             // know does nothing.
-            if (string.IsNullOrEmpty(body) || k < 0 || k >= names.Count) return;
+            if (string.IsNullOrEmpty(light) || k < 0 || k >= names.Count) return;
 
             string code = IcLights.CodeFor(names[k]);
             if (code == null) return;
 
             //A light that is switched off is switched on before its colour is set.
-            if (!string.Equals(_model.GetParam(body, "STATUS"), "ON", StringComparison.OrdinalIgnoreCase))
-                Send(body, "{\"STATUS\":\"ON\"}");
+            if (!string.Equals(_model.GetParam(light, "STATUS"), "ON", StringComparison.OrdinalIgnoreCase))
+                Send(light, "{\"STATUS\":\"ON\"}");
             // A switch-on, when needed, is sent before the colour. Both go through Send, so the
             // result line shows whichever outcome comes back last.
-            Send(body, "{\"ACT\":\"" + code + "\"}");
+            Send(light, "{\"ACT\":\"" + code + "\"}");
         }
 
         private void OnSlot(string obj, string prop, bool on)
@@ -884,28 +884,28 @@ namespace TorvaNex
             if (air != null) SetStr("AirLabel", air);
 
             //Ordinary circuits, then feature circuits, each in its own slot set
-            var listed = VisibleCircuits(objs, false);
+            var circuits = VisibleCircuits(objs, false);
             // Only the first CircuitSlots circuits in display order get a slot. Features, colour
             // lights and system lines are likewise cut off at their own slot counts.
             for (int s = 0; s < CircuitSlots; s++)
             {
-                bool has = s < listed.Count;
-                _circuitObj[s] = has ? listed[s].Name : null;
+                bool has = s < circuits.Count;
+                _circuitObj[s] = has ? circuits[s].Name : null;
                 SetBool("CircuitVisible" + (s + 1), has);
-                SetStr("CircuitName" + (s + 1), has ? listed[s].DisplayName : "");
-                SetBool("CircuitOn" + (s + 1), has && listed[s].IsOn);
-                SetStr("CircuitStatus" + (s + 1), has && listed[s].IsOn ? "On" : "Off");
+                SetStr("CircuitName" + (s + 1), has ? circuits[s].DisplayName : "");
+                SetBool("CircuitOn" + (s + 1), has && circuits[s].IsOn);
+                SetStr("CircuitStatus" + (s + 1), has && circuits[s].IsOn ? "On" : "Off");
             }
 
-            var circuits = VisibleCircuits(objs, true);
+            var features = VisibleCircuits(objs, true);
             for (int s = 0; s < FeatureSlots; s++)
             {
-                bool has = s < circuits.Count;
-                _featureObj[s] = has ? circuits[s].Name : null;
+                bool has = s < features.Count;
+                _featureObj[s] = has ? features[s].Name : null;
                 SetBool("FeatureVisible" + (s + 1), has);
-                SetStr("FeatureName" + (s + 1), has ? circuits[s].DisplayName : "");
-                SetBool("FeatureOn" + (s + 1), has && circuits[s].IsOn);
-                SetStr("FeatureStatus" + (s + 1), has && circuits[s].IsOn ? "On" : "Off");
+                SetStr("FeatureName" + (s + 1), has ? features[s].DisplayName : "");
+                SetBool("FeatureOn" + (s + 1), has && features[s].IsOn);
+                SetStr("FeatureStatus" + (s + 1), has && features[s].IsOn ? "On" : "Off");
             }
 
             //Light colour buttons, one per circuit that can set its colour

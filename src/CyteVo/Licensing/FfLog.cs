@@ -132,7 +132,7 @@ namespace CyteVo.Licensing
         /// </summary>
         public static Dictionary<int, List<string>> ReadAll(int tail)
         {
-            Dictionary<int, List<string>> outx = new Dictionary<int, List<string>>();
+            Dictionary<int, List<string>> logs = new Dictionary<int, List<string>>();
             Dictionary<int, int> sizes = new Dictionary<int, int>();
             foreach (string dir in Dirs)
             {
@@ -152,12 +152,12 @@ namespace CyteVo.Licensing
                         int had;
                         // The larger copy wins, by its whole length and not its tail. On a tie the
                         // first folder in Dirs is kept.
-                        if (!sizes.TryGetValue(product, out had) || all.Length > had) { outx[product] = keep; sizes[product] = all.Length; }
+                        if (!sizes.TryGetValue(product, out had) || all.Length > had) { logs[product] = keep; sizes[product] = all.Length; }
                     }
                 }
                 catch (Exception) { }
             }
-            return outx;
+            return logs;
         }
     }
 }
